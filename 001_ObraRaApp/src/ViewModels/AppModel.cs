@@ -268,12 +268,12 @@ public sealed partial class AppModel : Observable, IDisposable
             Notice notice;
             try
             {
-                AfterEffectsService.InstallPanel();
+                AfterEffectsService.Install();
                 notice = new(NoticeKind.Success, automatic
                     ? "Panel updated to " + AfterEffects.BundledVersion + "."
                     : "Panel " + AfterEffects.BundledVersion + " is installed. Restart After Effects if it is already open.");
             }
-            catch (Exception ioEx) when (ioEx is IOException or UnauthorizedAccessException or InvalidOperationException)
+            catch (Exception ioEx) when (ioEx is IOException or UnauthorizedAccessException or InvalidOperationException or AfterEffectsException)
             {
                 notice = new(NoticeKind.Error, ioEx.Message);
             }
@@ -377,6 +377,7 @@ public sealed partial class AppModel : Observable, IDisposable
         + "Figma version does and adds the part that matters: Claude reads and builds directly in "
         + "your file, and the result goes straight on into After Effects. Figma runs one plugin at "
         + "a time, so with Claude the Agent alone is enough. Both need this app running and a license.";
+    public bool HasPluginFiles => FigmaPlugin.LocalVersion is not null;
     public string PluginFilesButton => FigmaPlugin.LocalVersion is null ? "Copy plugin files" : "Copy again";
 
     public Notice? FigmaNotice
@@ -749,7 +750,7 @@ public sealed partial class AppModel : Observable, IDisposable
             // An import counts only if it was created in the last 30 minutes and is not finished.
             // A stuck older import does not block updates forever.
             if (Imports.Any(r => r.Summary.Created > recent
-                && r.Summary.State is not (ImportState.Completed or ImportState.Failed)))
+                && r.Summary.State is not (ImportState.Done or ImportState.Failed)))
             {
                 return false;
             }
@@ -1182,16 +1183,16 @@ public sealed partial class AppModel : Observable, IDisposable
             BundledVersion = "1.4.0", BridgeOnline = true, BridgeVersion = "1.4.0"
         };
         Snapshot = new(true, null,
-            [new("a", SessionState.Current, "RALSANIX Projects", "BraroTia", 1, 6, "agent", DateTimeOffset.Now)],
+            [new("a", SessionState.Live, "RALSANIX Projects", "BraroTia", 1, 6, "agent", DateTimeOffset.Now)],
             DateTimeOffset.Now.AddMinutes(-2), 14);
         LinkedFiles.Add("RALSANIX Projects | BraroTia");
         AIRows[0].Link = AILink.Connected;
         AIRows[1].Link = AILink.Disconnected;
         LoadPremierePreview();
         Imports.Add(new(new("a", DateTimeOffset.Now.AddSeconds(-40), "Figma", "RALSANIX Projects",
-            ["Screen 8.2", "Screen 8.3"], "new", ImportState.ImportedToEffects)));
+            ["Screen 8.2", "Screen 8.3"], "new", ImportState.Building)));
         Imports.Add(new(new("b", DateTimeOffset.Now.AddHours(-1), "After Effects", "RALSANIX Projects",
-            ["ObraRa 8.2"], "send", ImportState.Completed, "Added 42 layers to “ObraRa 8.2”.",
+            ["ObraRa 8.2"], "send", ImportState.Done, "Added 42 layers to “ObraRa 8.2”.",
             @"C:\Projects\ObraRa Assets\RALSANIX Projects\ObraRa 8.2")));
     }
 

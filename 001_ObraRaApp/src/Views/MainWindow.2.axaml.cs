@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ObraRa.App.Infrastructure;
 using ObraRa.App.ViewModels;
 
 namespace ObraRa.App.Views;
@@ -27,13 +26,13 @@ public partial class MainWindow : Window
         {
             var button = new Button { Margin = new Thickness(0, 0, 4, 0) };
             button.Classes.Add("tile");
-            // The "selected" class follows IsSelected on the tile's item, so styles can mark the
+            // The "selected" class follows Selected on the tile's item, so styles can mark the
             // selected tile without a separate visual state.
-            button.BindClass("selected", new Binding("IsSelected"), null!);
+            button.BindClass("selected", new Binding("Selected"), null!);
             button.Click += OnTileClick;
-            // Tag holds the item's Key so OnTileClick can tell which tile was clicked from the
+            // Tag holds the item's Tab so OnTileClick can tell which tile was clicked from the
             // sender alone.
-            button.Bind(Control.TagProperty, new Binding("Key"));
+            button.Bind(Control.TagProperty, new Binding("Tab"));
 
             var content = new StackPanel { Spacing = 2 };
             button.Content = content;
@@ -60,7 +59,7 @@ public partial class MainWindow : Window
                 FontSize = 12.5,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Value"));
             subtitle.Bind(TextBlock.ForegroundProperty, subtitle.GetResourceObservable("MutedBrush"));
             content.Children.Add(subtitle);
 

@@ -27,19 +27,19 @@ public enum AIRules
 public enum AILink
 {
     /// <summary>No such app found on the computer.</summary>
-    NoApp,
+    NotInstalled,
 
     /// <summary>The link reports this tool is unavailable.</summary>
-    NoTool,
+    AppNotOpened,
 
     /// <summary>The application is open but no ObraRa panel has checked in.</summary>
-    NoPanel,
+    PanelMissing,
 
     /// <summary>Nothing is connected.</summary>
-    Missing,
+    Disconnected,
 
     /// <summary>The connector is known but not loaded.</summary>
-    Stale,
+    Outdated,
 
     /// <summary>The connector is loaded and answering.</summary>
     Connected,

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using ObraRa.Core.Utils;
 
 namespace ObraRa.Core.Bridge;
 

@@ -12,7 +12,7 @@ public sealed record BridgeSession(
     int PluginVersion,
     string PluginKind,
     DateTimeOffset LastSeen,
-    bool FigmaHidden)
+    bool FigmaHidden = false)
 {
     /// <summary>
     /// Any kind other than "community", including an empty string, counts as the agent plugin.

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using ObraRa.Core.AfterEffects;
 using ObraRa.Core.Imports;
+using ObraRa.Core.Http;
 using ObraRa.Core.Licensing;
 
 namespace ObraRa.Core.Bridge;

@@ -46,8 +46,8 @@ public sealed record ImportSummary(
     IReadOnlyList<string> Frames,
     string Mode,
     ImportState State,
-    string Message,
-    string Folder);
+    string? Message = null,
+    string? Folder = null);
 
 public sealed class ImportException(string message) : Exception(message);
 public sealed class ImportWriteException(string message) : Exception(message);
