@@ -1,0 +1,7 @@
+namespace ObraRa.App;
+
+// SKELETON: to be written.
+public static class Program
+{
+    public static void Main(string[] args) { }
+}
