@@ -696,8 +696,8 @@ public sealed partial class AppModel : Observable, IDisposable
         var current = license;
         _ = Task.Run(async () =>
         {
-            // No catch here: if Deactivate throws, LicenseBusy stays true and every later license
-            // action returns early.
+            // No catch needed: Deactivate never throws (it signs this computer out even when the
+            // server cannot be reached), so LicenseBusy always clears below.
             var next = await LicenseService.Deactivate(current);
             Dispatcher.UIThread.Post(() =>
             {
