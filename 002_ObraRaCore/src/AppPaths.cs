@@ -3,9 +3,14 @@ namespace ObraRa.Core;
 /// <summary>Where ObraRa and the applications it links keep their files.</summary>
 public static class AppPaths
 {
-    private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    // Without DoNotVerify a folder that does not exist yet (~/.config on a fresh account) reads as
+    // "", and every path below would land in the working folder.
+    private static string Folder(Environment.SpecialFolder folder) =>
+        Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify);
 
-    private static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    private static string AppData => Folder(Environment.SpecialFolder.ApplicationData);
+
+    private static string Home => Folder(Environment.SpecialFolder.UserProfile);
 
     /// <summary>ObraRa's own folder under the user's application data.</summary>
     public static string Support => Path.Combine(AppData, "ObraRa");
@@ -15,7 +20,7 @@ public static class AppPaths
     /// <summary>What the installer lays beside the binaries: bundle.json and the packages it names.</summary>
     public static string Bundled => Path.Combine(AppContext.BaseDirectory, "Bundled");
 
-    public static string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) is { Length: > 0 } docs
+    public static string Documents => Folder(Environment.SpecialFolder.MyDocuments) is { Length: > 0 } docs
         ? docs : Home;
 
     /// <summary>Adobe's CEP extensions folder for this user.</summary>
@@ -25,10 +30,10 @@ public static class AppPaths
 
     /// <summary>Adobe's CEP extensions folder for every user of the computer.</summary>
     public static string SystemExtensions => OperatingSystem.IsWindows()
-        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), "Adobe", "CEP", "extensions")
+        ? Path.Combine(Folder(Environment.SpecialFolder.CommonProgramFilesX86), "Adobe", "CEP", "extensions")
         : OperatingSystem.IsMacOS()
             ? "/Library/Application Support/Adobe/CEP/extensions"
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Adobe", "CEP", "extensions");
+            : Path.Combine(Folder(Environment.SpecialFolder.CommonApplicationData), "Adobe", "CEP", "extensions");
 
     /// <summary>The {port, token} file the After Effects panel writes when it starts listening.</summary>
     public static string AfterEffectsBridgeFile => Path.Combine(Support, "after-effects-bridge.json");
