@@ -3,7 +3,7 @@ namespace ObraRa.Core;
 /// <summary>Where ObraRa and the applications it links keep their files.</summary>
 public static class AppPaths
 {
-    private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     private static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
