@@ -103,11 +103,8 @@ public sealed class FigmaBridgeTests : IDisposable
     [Fact]
     public async Task RefusesForeignHostsBrowsersWrongTokensAndUnlicensedCalls()
     {
+        // The real check: no licence file reads as not active.
         File.Delete(LicenseService.File);
-        // The real check reads no licence as not active; until licensing is written its skeleton
-        // throws, and the stand-in answers as the real one would here.
-        try { LicenseService.Load(); }
-        catch (NotImplementedException) { FigmaBridge.LicenseCheck = () => false; }
 
         async Task<HttpStatusCode> Status(params (string, string)[] headers) =>
             (await Send(HttpMethod.Get, "/status", null, default, headers)).StatusCode;
