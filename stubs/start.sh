@@ -6,11 +6,12 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 out="$PWD/stubs/out"
-app="$PWD/001_ObraRaApp/bin/Debug/net10.0"
+# Release, as a debug build never offers to replace itself (UpdateService.CanUpdate).
+app="$PWD/001_ObraRaApp/bin/Release/net10.0"
 ae="$PWD/stubs/AfterEffects/bin/Debug/net10.0/After Effects"
 mkdir -p "$out"
 
-dotnet build 001_ObraRaApp
+dotnet build -c Release 001_ObraRaApp
 dotnet build stubs/AfterEffects
 stubs/make-bundle.sh "$app/Bundled"
 
@@ -18,8 +19,9 @@ stubs/make-bundle.sh "$app/Bundled"
 current=$(grep -o '<Version>[^<]*' 001_ObraRaApp/ObraRa.App.csproj | cut -d'>' -f2)
 newer=$(echo "$current" | awk -F. '{ print $1 "." $2 + 1 ".0" }')
 rm -rf "$out/releases" && mkdir -p "$out/releases"
-echo "Stand-in release $newer of ObraRa: nothing to install." > "$out/releases/README.txt"
-(cd "$out/releases" && zip -qm "ObraRa-$newer.zip" README.txt)
+# Off Windows the app runs the downloaded installer with /bin/sh.
+printf 'echo "Stand-in installer for ObraRa %s: nothing is installed." >> "%s/installer.log"\n' "$newer" "$out" \
+  > "$out/releases/ObraRa-$newer.sh"
 
 pids=()
 created=()
