@@ -1,7 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+
 namespace ObraRa.App;
 
-// SKELETON: to be written.
 public static class Program
 {
-    public static void Main(string[] args) { }
+    [STAThread]
+    public static void Main(string[] args) =>
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
+
+    /// <summary>Also read by the XAML previewer, which builds the app without Main.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
 }

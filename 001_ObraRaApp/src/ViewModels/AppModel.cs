@@ -428,7 +428,7 @@ public sealed partial class AppModel : Observable, IDisposable
     public string LastRequest => Relative(Snapshot.LastClientRequest);
     public CheckState LastRequestDot => ClaudeActive ? CheckState.Ok : CheckState.Idle;
     public string CommandsRun => Snapshot.JobsRun.ToString();
-    public string ClaudeBundle => AISetup.ClaudeBundle(AfterEffects);
+    public string? ClaudeBundle => AISetup.ClaudeBundle(AfterEffects);
     public Notice? AINotice
     {
         get => aiNotice;

@@ -32,6 +32,11 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The templates are built in code (MainWindow.2), which XAML cannot call.
+        TileRail.ItemsPanel = CreateTilePanelTemplate();
+        TileRail.ItemTemplate = CreateTileTemplate();
+        LinkedFileList.ItemTemplate = CreateOkLineTemplate();
+        ImportList.ItemTemplate = CreateImportTemplate();
     }
 
     /// <summary>
