@@ -7,6 +7,7 @@ public class TelemetryTests
     [Fact]
     public async Task HeartbeatGoesOutOnceADayAndOnlyWhenEnabled()
     {
+        AppPaths.EnsureSupport();
         File.Delete(Path.Combine(AppPaths.Support, "telemetry.json"));
         using var server = new LoopbackService("{}");
 
