@@ -49,10 +49,13 @@ port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0));
 python3 stubs/service.py "$port" "$out/releases" "$out/events.log" > "$out/service.log" 2>&1 &
 pids+=($!)
 project="$(mktemp -d)/Stand-in project.aep"
-"$ae" "$project" > "$out/after-effects.log" 2>&1 &
+# After Effects is opened once the panel is installed, as the setup guide has it: the app installs
+# the panel only while After Effects is closed.
+panel="${XDG_CONFIG_HOME:-$HOME/.config}/Adobe/CEP/extensions/com.aw.ObraRa.panel"
+(until [ -d "$panel" ]; do sleep 1; done; exec "$ae" "$project") > "$out/after-effects.log" 2>&1 &
 pids+=($!)
 export OBRARA_SERVICE_URL="http://127.0.0.1:$port/"
-echo "start: web service at $OBRARA_SERVICE_URL (release $newer offered), After Effects with project $project"
+echo "start: web service at $OBRARA_SERVICE_URL (release $newer offered), After Effects (opened once the panel is installed) with project $project"
 echo "start: their logs are in $out"
 
 # In the background so that a signal to this script reaches the trap at once.
