@@ -109,14 +109,14 @@ public static class AfterEffectsService
     /// The installed bundle version, or null if the folder holds something else.
     /// Matched with a pattern so the check needs nothing beyond .NET.
     /// </summary>
-    public static string? ManifestVersion(string folder)
+    public static string? ManifestVersion(string folder, string bundleId = BundleId)
     {
         var manifest = Path.Combine(folder, "CSXS", "manifest.xml");
         if (!File.Exists(manifest)) return null;
         var text = File.ReadAllText(manifest);
         // Only a manifest naming this exact bundle id counts, so other extensions in the same root
         // return null.
-        if (!text.Contains($"ExtensionBundleId=\"{BundleId}\"")) return null;
+        if (!text.Contains($"ExtensionBundleId=\"{bundleId}\"")) return null;
         // Takes the first ExtensionBundleVersion attribute in the file; a manifest declaring
         // several bundles would report only the first.
         var match = Regex.Match(text, "ExtensionBundleVersion=\"([^\"]+)\"");

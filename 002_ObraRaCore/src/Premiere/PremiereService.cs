@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using ObraRa.Core.AfterEffects;
 using ObraRa.Core.AI;
 
@@ -64,7 +63,7 @@ public static class PremiereService
 
     public static bool AppRunning() => Process.GetProcessesByName("Adobe Premiere Pro").Length > 0;
 
-    public static string? QeVersion() => QeManifestVersion(QeFolder);
+    public static string? QeVersion() => AfterEffectsService.ManifestVersion(QeFolder, QeBundleId);
 
     /// <summary>
     /// The version Premiere's list registers for the plugin; NeedsRepair when a copy is on disk but
@@ -101,7 +100,7 @@ public static class PremiereService
             var version = Json.Str(manifest, "version");
             if (Json.Str(manifest, "id") != PluginId || string.IsNullOrEmpty(version))
                 throw new PremiereException("The bundled Premiere plugin is not ObraRa.");
-            if (QeManifestVersion(unpackedQe) == null)
+            if (AfterEffectsService.ManifestVersion(unpackedQe, QeBundleId) == null)
                 throw new PremiereException("The bundled QE extension is not ObraRa's.");
 
             // Older versions go, or Premiere's folder would hold a copy the list no longer names.
@@ -145,17 +144,6 @@ public static class PremiereService
     /// <summary>A file named in bundle.json, or null when it is not named or not there.</summary>
     private static string? Bundled(string? file) =>
         file != null && File.Exists(Path.Combine(AppPaths.Bundled, file)) ? Path.Combine(AppPaths.Bundled, file) : null;
-
-    /// <summary>Only a manifest naming the QE bundle id counts, as AfterEffectsService does for the panel.</summary>
-    private static string? QeManifestVersion(string folder)
-    {
-        var manifest = Path.Combine(folder, "CSXS", "manifest.xml");
-        if (!File.Exists(manifest)) return null;
-        var text = File.ReadAllText(manifest);
-        if (!text.Contains($"ExtensionBundleId=\"{QeBundleId}\"")) return null;
-        var match = Regex.Match(text, "ExtensionBundleVersion=\"([^\"]+)\"");
-        return match.Success ? match.Groups[1].Value : null;
-    }
 
     /// <summary>
     /// Starts the bundle's Premiere server on HubPort unless ours still runs. Without Node or a
