@@ -48,6 +48,7 @@ public sealed class App : Application
     {
         void ShowWindow()
         {
+            window.Show();
             window.Activate();
         }
         var open = new NativeMenuItem("Open ObraRa");
