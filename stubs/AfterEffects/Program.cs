@@ -20,14 +20,12 @@ using var onInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Ca
 using var onTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Cancel(); });
 
 Console.WriteLine($"After Effects stand-in, project: {projectPath ?? "unsaved"}");
-// As in After Effects, the panel runs only once it is installed; rather than wait for a restart,
-// the stand-in looks for it again every 2 s.
-string? version;
-if (AfterEffectsService.LocalStatus().InstalledVersion is null)
-    Console.WriteLine($"No ObraRa panel in {AfterEffectsService.UserFolder} yet; waiting for it.");
-while ((version = AfterEffectsService.LocalStatus().InstalledVersion) is null)
+// As in After Effects, the panel runs only if it was installed before the start (start.sh opens
+// this program once it is).
+if (AfterEffectsService.LocalStatus().InstalledVersion is not { } version)
 {
-    try { await Task.Delay(2000, stop.Token); } catch (OperationCanceledException) { return; }
+    Console.WriteLine($"No ObraRa panel in {AfterEffectsService.UserFolder}: install it from the app first.");
+    return 1;
 }
 
 var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -53,6 +51,7 @@ finally
     File.Delete(AppPaths.AfterEffectsBridgeFile);
     Console.WriteLine("After Effects stand-in stopped; bridge file removed.");
 }
+return 0;
 
 void Serve(HttpListenerContext context)
 {
