@@ -57,7 +57,9 @@ public static class Telemetry
     public static void Heartbeat()
     {
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
-        if (!Enabled || Json.Str(Json.ReadObject(FilePath), "heartbeat") == today) return;
+        // Read once: this runs on every refresh tick.
+        var saved = Json.ReadObject(FilePath);
+        if (Json.Bool(saved, "enabled") == false || Json.Str(saved, "heartbeat") == today) return;
         // Marked before the post, so an offline day is not retried every few seconds.
         Change(saved => saved["heartbeat"] = today);
         Send("heartbeat", null);
