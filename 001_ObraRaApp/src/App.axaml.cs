@@ -25,6 +25,13 @@ public sealed class App : Application
                 model.LoadFreshPreview();
             }
             var window = new MainWindow { DataContext = model };
+            // The saved licence is checked again at start and whenever the window comes forward;
+            // RefreshLicense itself decides whether it is due. A preview has no licence to check.
+            if (!model.IsPreview)
+            {
+                model.RefreshLicense();
+                window.Activated += (_, _) => model.RefreshLicense();
+            }
             model.WindowOpen = () => window.IsVisible;
             model.Quit = () => desktop.Shutdown();
             // The Figma link lives in this process, so closing the window only hides it; the tray

@@ -9,6 +9,8 @@ using Avalonia.Interactivity;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using ObraRa.Core;
+using ObraRa.Core.Licensing;
 using ObraRa.App.ViewModels;
 using ObraRa.App.Views;
 
@@ -151,6 +153,58 @@ public class AppModelTests
         model.ActivateLicense();
         Assert.Equal(new Notice(NoticeKind.Error, "Paste your license key first."), model.SettingsNotice);
         Assert.False(model.LicenseBusy);
+    }
+
+    [AvaloniaFact]
+    public void RefreshLicenseAsksTheServerOnlyOnceTheCheckIsDue()
+    {
+        AppPaths.EnsureSupport();
+        File.WriteAllText(LicenseService.File, """{"key":"KEY-4","status":"active","checkedAt":1690000000000}""");
+        try
+        {
+            using var server = new LoopbackService("""{"status":"inactive"}""");
+            var model = new AppModel(preview: true);
+            Assert.True(model.IsLicensed);
+
+            model.RefreshLicense();
+            for (var i = 0; i < 200 && model.IsLicensed; i++)
+            {
+                Thread.Sleep(25);
+                Dispatcher.UIThread.RunJobs();
+            }
+            Assert.Equal("Not active", model.LicenseStatus);
+            Assert.Equal("inactive", LicenseService.Load().Status);
+
+            // Checked just now: the next call sends nothing.
+            model.RefreshLicense();
+            Thread.Sleep(200);
+            Assert.Equal("/license/validate", Assert.Single(server.Got).Path);
+        }
+        finally
+        {
+            File.Delete(LicenseService.File);
+        }
+    }
+
+    [AvaloniaFact]
+    public void StartAtSignInBoxFallsBackWhenItCannotBeSet()
+    {
+        var (window, model) = Open();
+        model.Tab = MainTab.Settings;
+        Dispatcher.UIThread.RunJobs();
+        var box = window.GetVisualDescendants().OfType<CheckBox>().Single(b => b.Content as string == "Start ObraRa when I sign in");
+        var raised = 0;
+        model.PropertyChanged += (_, e) => raised += e.PropertyName == nameof(AppModel.LoginItemEnabled) ? 1 : 0;
+
+        // This system cannot start ObraRa at sign-in, so the click does not stay.
+        box.IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(raised > 0);
+        Assert.False(model.LoginItemEnabled);
+        Assert.False(box.IsChecked);
+        Assert.StartsWith("Startup setting failed: ", model.SettingsNotice?.Text);
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -533,8 +533,11 @@ public sealed partial class AppModel : Observable, IDisposable
             {
                 SettingsNotice = new(NoticeKind.Error, "Startup setting failed: " + loginEx.Message);
             }
-            // Show the real state rather than what was clicked.
-            Set(ref loginItemEnabled, LoginItem.IsEnabled);
+            // Show the real state rather than what was clicked. The box's binding keeps the last
+            // value it was told, so it is told the click first and the real state once the click
+            // is through; a state it already holds would change nothing on screen.
+            Set(ref loginItemEnabled, value);
+            Dispatcher.UIThread.Post(() => Set(ref loginItemEnabled, LoginItem.IsEnabled));
         }
     }
 
