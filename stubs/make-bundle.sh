@@ -27,19 +27,13 @@ zipdir "$src/premiere-plugin" "$out/obrara-premiere.zip"
 zipdir "$src/premiere-qe" "$out/obrara-premiere-qe.zip"
 rm -rf "$out/figma-plugin" "$out/premiere-server"
 cp -r "$src/figma-plugin" "$out/figma-plugin"
-server=null
-if [ -f "$src/premiere-server/server.js" ]; then
-  cp -r "$src/premiere-server" "$out/premiere-server"
-  server='"premiere-server/server.js"'
-else
-  echo "make-bundle: no stubs/bundle/premiere-server/server.js, so the bundle names no Premiere server." >&2
-fi
+cp -r "$src/premiere-server" "$out/premiere-server"
 cat > "$out/bundle.json" <<EOF
 {
   "afterEffects": { "version": "$panel", "file": "obrara-panel.zip" },
   "figma": { "version": $figma, "folder": "figma-plugin" },
   "premiere": {
-    "version": "$premiere", "file": "obrara-premiere.zip", "server": $server,
+    "version": "$premiere", "file": "obrara-premiere.zip", "server": "premiere-server/server.js",
     "qe": { "version": "$qe", "file": "obrara-premiere-qe.zip" }
   }
 }

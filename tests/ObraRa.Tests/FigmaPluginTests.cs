@@ -8,9 +8,6 @@ public sealed class FigmaPluginTests
     [Fact]
     public void InstallLocallyCopiesTheBundledPluginAndRemembersItsVersion()
     {
-        // TestHome's XDG_CONFIG_HOME does not exist yet, and until it does the system reports no
-        // application data folder, which puts AppPaths.Support beside the test binaries.
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         var plugin = Path.Combine(AppPaths.Bundled, "figma");
         Directory.CreateDirectory(Path.Combine(plugin, "ui"));
         File.WriteAllText(Path.Combine(plugin, "manifest.json"), "{}");

@@ -31,7 +31,9 @@ public sealed class PremiereServiceTests : IDisposable
 
     private static void Package(string name, params (string Path, string Text)[] files)
     {
-        using var zip = ZipFile.Open(Path.Combine(AppPaths.Bundled, name), ZipArchiveMode.Create);
+        var file = Path.Combine(AppPaths.Bundled, name);
+        File.Delete(file);
+        using var zip = ZipFile.Open(file, ZipArchiveMode.Create);
         foreach (var (path, text) in files)
         {
             using var writer = new StreamWriter(zip.CreateEntry(path).Open());
@@ -48,7 +50,7 @@ public sealed class PremiereServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Install_registers_the_plugin_beside_others_and_a_lost_registration_needs_repair()
+    public async Task InstallRegistersThePluginBesideOthersAndALostRegistrationNeedsRepair()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(PluginList)!);
         File.WriteAllText(PluginList, """{"plugins": [{"pluginId": "other", "version": "9"}]}""");
@@ -72,9 +74,13 @@ public sealed class PremiereServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Install_refuses_missing_foreign_and_broken_packages_and_leaves_the_installed_copy()
+    public async Task InstallRefusesMissingForeignAndBrokenPackagesAndLeavesTheInstalledCopy()
     {
+        Packages();
+        await PremiereService.Install();
         var before = await PremiereService.PluginState();
+        Assert.Equal(("1.2.0", false), before);
+        File.Delete(Path.Combine(AppPaths.Bundled, "premiere.zip"));
         Assert.False(PremiereService.Shipped);
         await Assert.ThrowsAsync<PremiereException>(PremiereService.Install);
 
@@ -87,7 +93,7 @@ public sealed class PremiereServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task SaveKey_keeps_only_a_key_signed_for_the_given_public_key()
+    public async Task SaveKeyKeepsOnlyAKeySignedForTheGivenPublicKey()
     {
         using var signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var publicKey = signer.ExportSubjectPublicKeyInfoPem();
@@ -111,7 +117,7 @@ public sealed class PremiereServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task The_hub_reports_how_long_ago_the_panel_checked_in_until_it_is_stopped()
+    public async Task TheHubReportsHowLongAgoThePanelCheckedInUntilItIsStopped()
     {
         var server = Path.Combine(AppPaths.Bundled, "premiere-server", "server.js");
         Directory.CreateDirectory(Path.GetDirectoryName(server)!);

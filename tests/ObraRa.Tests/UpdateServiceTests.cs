@@ -19,9 +19,6 @@ public sealed class UpdateServiceTests : IDisposable
 
     public UpdateServiceTests()
     {
-        // TestHome's XDG_CONFIG_HOME does not exist yet, and until it does the system reports no
-        // application data folder, which puts AppPaths.Support beside the test binaries.
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
