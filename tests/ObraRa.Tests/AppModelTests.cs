@@ -9,10 +9,10 @@ using Avalonia.Interactivity;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ObraRa.Core;
-using ObraRa.Core.Licensing;
 using ObraRa.App.ViewModels;
 using ObraRa.App.Views;
+using ObraRa.Core;
+using ObraRa.Core.Licensing;
 
 [assembly: AvaloniaTestApplication(typeof(ObraRa.Tests.HeadlessApp))]
 
