@@ -159,25 +159,30 @@ public class AppModelTests
     public void RefreshLicenseAsksTheServerOnlyOnceTheCheckIsDue()
     {
         AppPaths.EnsureSupport();
-        File.WriteAllText(LicenseService.File, """{"key":"KEY-4","status":"active","checkedAt":1690000000000}""");
+        File.WriteAllText(LicenseService.File, """{"key":"KEY-4","status":"inactive","checkedAt":1690000000000}""");
         try
         {
-            using var server = new LoopbackService("""{"status":"inactive"}""");
+            using var server = new LoopbackService("""{"status":"expired"}""");
             var model = new AppModel(preview: true);
-            Assert.True(model.IsLicensed);
+            Assert.Equal("Not active", model.LicenseStatus);
 
             model.RefreshLicense();
-            for (var i = 0; i < 200 && model.IsLicensed; i++)
+            for (var i = 0; i < 200 && model.LicenseStatus != "Not active (expired)"; i++)
             {
                 Thread.Sleep(25);
                 Dispatcher.UIThread.RunJobs();
             }
-            Assert.Equal("Not active", model.LicenseStatus);
-            Assert.Equal("inactive", LicenseService.Load().Status);
+            Assert.Equal("Not active (expired)", model.LicenseStatus);
+            Assert.Equal("expired", LicenseService.Load().Status);
 
-            // Checked just now: the next call sends nothing.
+            // Checked just now: the next call sends nothing. The loopback service answers on this
+            // thread's dispatcher, so the wait runs its jobs or a second request could not be seen.
             model.RefreshLicense();
-            Thread.Sleep(200);
+            for (var i = 0; i < 20; i++)
+            {
+                Thread.Sleep(25);
+                Dispatcher.UIThread.RunJobs();
+            }
             Assert.Equal("/license/validate", Assert.Single(server.Got).Path);
         }
         finally
