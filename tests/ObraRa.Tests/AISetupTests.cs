@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using ObraRa.Core;
 using ObraRa.Core.AfterEffects;
@@ -150,6 +153,48 @@ public sealed class AISetupTests : IDisposable
         var bare = await Assert.ThrowsAsync<AfterEffectsException>(() => AISetup.Connect(AIEngine.Codex, installed));
         Assert.Contains("Install the panel again", bare.Message);
         Assert.False(File.Exists(Codex));
+    }
+
+    /// <summary>nodejs.org as the installer reads it: the checksum list, then the one archive it names.</summary>
+    private sealed class NodeDownloads(string sums, byte[] archive) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = request.RequestUri!.AbsolutePath.EndsWith("/SHASUMS256.txt")
+                    ? new StringContent(sums) : new ByteArrayContent(archive),
+            });
+    }
+
+    [Fact]
+    public async Task NodeInstallsWhenTheTempFolderLiesOnAnotherVolume()
+    {
+        // A memory-backed temp folder, the runtime folder on disk under the test home, and the
+        // system's PATH, where tar finds xz.
+        var temp = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", "/dev/shm");
+        Environment.SetEnvironmentVariable("PATH", path);
+        var release = Path.Combine(Home, "node-release");
+        try
+        {
+            var top = "node-v24.0.0-" + NodeRuntime.Platform;
+            Directory.CreateDirectory(Path.Combine(release, top, "bin"));
+            File.WriteAllText(Path.Combine(release, top, "bin", "node"), "");
+            File.WriteAllText(Path.Combine(release, top, "LICENSE"), "");
+            var archive = Path.Combine(release, top + NodeRuntime.Archive);
+            Process.Start("/usr/bin/tar", ["-cJf", archive, "-C", release, top]).WaitForExit();
+            var bytes = File.ReadAllBytes(archive);
+            var sums = $"{Convert.ToHexStringLower(SHA256.HashData(bytes))}  {top}{NodeRuntime.Archive}\n";
+
+            using var http = new HttpClient(new NodeDownloads(sums, bytes));
+            Assert.Equal(NodeRuntime.Binary, await NodeRuntime.Install(http));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
+            foreach (var dir in new[] { release, NodeRuntime.Folder })
+                if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        }
     }
 
     [Fact]

@@ -101,6 +101,29 @@ public sealed class FigmaBridgeTests : IDisposable
     }
 
     [Fact]
+    public async Task CommunityPluginNeverPicksUpAQueuedCommand()
+    {
+        FigmaBridge.LicenseCheck = () => true;
+        await Send(HttpMethod.Post, "/hello", new()
+        {
+            ["session"] = "c1",
+            ["info"] = new JsonObject { ["fileName"] = "Landing", ["kind"] = "community" },
+        }, default, ("Origin", "null"));
+        // Untargeted, and queued for a plugin that connects later, as none takes commands yet.
+        _ = Send(HttpMethod.Post, "/exec", new() { ["code"] = "1", ["waitForPlugin"] = 30 }, default, ("x-bridge-token", FileToken));
+        for (var i = 0; i < 100 && await Queued() != 1; i++) await Task.Delay(20);
+
+        using var cancel = new CancellationTokenSource();
+        var community = Send(HttpMethod.Get, "/next?session=c1", null, cancel.Token);
+        await Task.WhenAny(community, Task.Delay(500));
+        Assert.False(community.IsCompleted);
+
+        await Hello();
+        Assert.Equal("1", Json.Str(await Body(await Send(HttpMethod.Get, "/next?session=s1")), "code"));
+        cancel.Cancel();
+    }
+
+    [Fact]
     public async Task RefusesForeignHostsBrowsersWrongTokensAndUnlicensedCalls()
     {
         // The real check: no licence file reads as not active.

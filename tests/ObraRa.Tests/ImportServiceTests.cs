@@ -70,6 +70,23 @@ public class ImportServiceTests
     }
 
     [Fact]
+    public async Task FramesOfOneNameKeepAFolderEach()
+    {
+        var panel = new FakeAfterEffects("1.4.0", Project);
+        var imports = new ImportService(panel);
+        var push = Push();
+        var scenes = Json.Arr(push, "scenes")!;
+        scenes.Add(scenes[0]!.DeepClone());
+
+        var done = await Finished(imports, imports.Submit(push, "Figma"));
+
+        Assert.Equal(ImportState.Done, done.State);
+        var built = panel.Builds.Select(b => Json.Str(b, "path")!).ToList();
+        Assert.Equal(2, built.Distinct().Count());
+        Assert.All(built, path => Assert.True(File.Exists(path)));
+    }
+
+    [Fact]
     public async Task OldPanelFailsTheImportWithoutBuilding()
     {
         var panel = new FakeAfterEffects("1.3.9", Project);

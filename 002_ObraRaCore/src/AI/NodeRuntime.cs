@@ -97,9 +97,10 @@ public static class NodeRuntime
             var pick = Pick(sums, Platform, Archive)
                 ?? throw new AfterEffectsException("The Node.js download could not be found. Check your internet connection and connect again.");
 
-            // A unique folder per run keeps parallel installs from sharing files. It is removed in
-            // the finally whatever happens.
-            var work = Path.Combine(Path.GetTempPath(), "ObraRa-node-" + Guid.NewGuid().ToString("N"));
+            // A unique folder per run keeps parallel installs from sharing files. It lies inside
+            // Folder, as Directory.Move cannot cross to another volume (a memory-backed temp
+            // folder, say), and is removed in the finally whatever happens.
+            var work = Path.Combine(Folder, "ObraRa-node-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
             try
             {
@@ -171,7 +172,7 @@ public static class NodeRuntime
             var dir = Path.GetDirectoryName(archive)!;
             // tar unpacks into the work folder as "{top}/…". Passing -J requires the system tar to
             // handle xz.
-            var start = Process.Start(new ProcessStartInfo("/usr/bin/tar")
+            using var start = Process.Start(new ProcessStartInfo("/usr/bin/tar")
             {
                 ArgumentList = { "-xJf", archive, "-C", dir, $"{top}/bin/node", $"{top}/LICENSE" },
                 RedirectStandardError = true, UseShellExecute = false,

@@ -199,9 +199,12 @@ public static class RecycleBin
 
         var backups = Path.Combine(AppPaths.Support, "Backups");
         Directory.CreateDirectory(backups);
-        // The timestamp has second resolution, so two removals of the same name within one second
-        // collide and the move throws.
-        Directory.Move(path, Path.Combine(backups, $"{Path.GetFileName(path)}-{DateTime.Now:yyyyMMdd-HHmmss}"));
+        // The timestamp has second resolution, and the user copy and the system-wide copy share
+        // one name, so a backup name already taken gets a number.
+        var backup = Path.Combine(backups, $"{Path.GetFileName(path)}-{DateTime.Now:yyyyMMdd-HHmmss}");
+        var target = backup;
+        for (var n = 2; Path.Exists(target); n++) target = $"{backup}-{n}";
+        Directory.Move(path, target);
     }
 
     private const uint FO_DELETE = 0x0003;

@@ -43,7 +43,7 @@ public sealed class FigmaBridge : IDisposable
         () => LicenseService.Load().IsActive;
 
     // Editors with a session, for the plugin's /agent answer.
-    public static Func<IReadOnlyList<(string Editor, bool Idle)>> ConnectedAI { get; set; } =
+    public static Func<IReadOnlyList<(string Editor, bool Connected)>> ConnectedAI { get; set; } =
         () => [];
 
     private const string LicenseMessage =
@@ -259,11 +259,14 @@ public sealed class FigmaBridge : IDisposable
     // from inside its wait. Fires on the thread pool, so callers lock `gate`.
     private CancellationTokenSource Schedule(TimeSpan delay, Action action)
     {
-        // Linked to the lifetime so Dispose cancels every pending timer; the returned source
-        // cancels just this one.
-        var source = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        // Tied to the lifetime so Dispose cancels every pending timer; the returned source
+        // cancels just this one. The tie is undone once the timer fired or was cancelled, so
+        // polls do not pile registrations on the lifetime, and the source stays cancellable.
+        var source = new CancellationTokenSource();
+        var tie = lifetime.Token.Register(source.Cancel);
         _ = Task.Delay(delay, source.Token).ContinueWith(t =>
         {
+            tie.Dispose();
             if (t.IsCanceled) return;
             lock (gate) action();
             Publish();
@@ -360,6 +363,7 @@ public sealed class FigmaBridge : IDisposable
     // goes to a session of the same file. Only used from the plugin's /next.
     private Job? TakeJob(Session s)
     {
+        if (!TakesJobs(s)) return null;
         var now = DateTimeOffset.Now;
         var index = jobs.FindIndex(job =>
         {
@@ -546,8 +550,8 @@ public sealed class FigmaBridge : IDisposable
                     case ("GET", "/agent"):
                         var state = LicenseService.Load();
                         var clients = new JsonArray();
-                        foreach (var (editor, idle) in ConnectedAI())
-                            clients.Add(new JsonObject { ["name"] = editor, ["connected"] = idle });
+                        foreach (var (editor, connected) in ConnectedAI())
+                            clients.Add(new JsonObject { ["name"] = editor, ["connected"] = connected });
                         exchange.Respond(200, new JsonObject
                         {
                             ["ok"] = true,

@@ -27,17 +27,15 @@ public sealed class ImportService
     public ImportSettings UpdateSettings(JsonObject changes)
     {
         ImportSettings next;
-        // The merge and the swap happen under the lock, so simultaneous updates do not lose
-        // changes. Saving happens outside the lock, so two saves can finish in either order.
-        lock (sync) { settings = settings.Merged(changes); next = settings; }
-        next.Save();
+        // The merge, the swap and the save happen under the lock, so simultaneous updates do not
+        // lose changes and the newest settings are the ones written last.
+        lock (sync) { settings = settings.Merged(changes); next = settings; next.Save(); }
         return next;
     }
 
     public void ReplaceSettings(ImportSettings value)
     {
-        lock (sync) settings = value;
-        value.Save();
+        lock (sync) { settings = value; value.Save(); }
     }
 
     /// A push from Figma, in two parts: the job appears first and the payload follows once it has been read.
@@ -296,7 +294,9 @@ public sealed class ImportService
     static List<string> WriteAll(IReadOnlyList<JsonObject> scenes, string root, string fileName)
     {
         var folderBase = Path.Combine(root, Safe(fileName));
-        return scenes.Select(entry => WriteScene(entry, folderBase)).ToList();
+        // Frames of one push that share a name (Figma's default names often do) each get a folder.
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        return scenes.Select(entry => WriteScene(entry, folderBase, taken)).ToList();
     }
 
     static string DoneMessage(Record r)
@@ -349,12 +349,16 @@ public sealed class ImportService
         return stripped.Length <= 80 ? stripped : stripped[..80];
     }
 
-    public static string WriteScene(JsonObject entry, string folderBase)
+    public static string WriteScene(JsonObject entry, string folderBase, ISet<string>? taken = null)
     {
         var scene = (entry["scene"] as JsonObject) ?? throw new ImportException("A frame arrived without scene data.");
         scene = (JsonObject)scene.DeepClone();
         var files = (Json.Arr(entry, "files")?.OfType<JsonObject>().ToList()) ?? [];
-        var folder = Path.Combine(folderBase, Safe(Json.Str(scene, "name") ?? "Frame"));
+        var frame = Safe(Json.Str(scene, "name") ?? "Frame");
+        // A name already taken by this push gets a number: "Frame 1", then "Frame 1 2".
+        var unique = frame;
+        for (var n = 2; taken?.Add(unique) == false; n++) unique = $"{frame} {n}";
+        var folder = Path.Combine(folderBase, unique);
         var assets = Path.Combine(folder, "assets");
         Directory.CreateDirectory(assets);
 
