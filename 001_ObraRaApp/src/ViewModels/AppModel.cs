@@ -26,6 +26,7 @@ public sealed partial class AppModel : Observable, IDisposable
     private AfterEffectsStatus afterEffects = new();
     private string? busyAction;
     private Notice? panelNotice;
+    private bool panelUpdateTried;
 
     private BridgeSnapshot snapshot = new(false, null, [], null, 0);
     private Notice? figmaNotice;
@@ -828,9 +829,23 @@ public sealed partial class AppModel : Observable, IDisposable
             return;
         }
         SettingsNotice = new(NoticeKind.Info, "Looking for a newer version…");
-        updateCheckRunning = true;
-        bool found = await Updates.CheckAndDownload();
-        updateCheckRunning = false;
+        bool found;
+        if (updateCheckRunning)
+        {
+            // The timer's download is still running: its outcome is waited for and reported, as a
+            // second download beside it would write the same file.
+            while (updateCheckRunning)
+            {
+                await Task.Delay(250);
+            }
+            found = Updates.PendingVersion is not null;
+        }
+        else
+        {
+            updateCheckRunning = true;
+            found = await Updates.CheckAndDownload();
+            updateCheckRunning = false;
+        }
         RaiseUpdates();
         if (found && Updates.PendingVersion is { } version)
         {
@@ -982,11 +997,13 @@ public sealed partial class AppModel : Observable, IDisposable
         var status = AfterEffects;
         // An automatic update only happens over the copy in the user folder, when the panel is not
         // busy and After Effects is closed. A developer symlink or a copy somewhere else is never
-        // replaced without a click.
+        // replaced without a click. It is tried once per run of the app, as for Premiere, so a
+        // failing install does not repeat on every refresh.
         if (KeepPanelUpdated && status.UpdateAvailable && status.InstalledVersion is not null
             && string.Equals(status.InstalledFolder, AfterEffectsService.UserFolder, StringComparison.OrdinalIgnoreCase)
-            && busyAction is null && !status.AppRunning)
+            && busyAction is null && !status.AppRunning && !panelUpdateTried)
         {
+            panelUpdateTried = true;
             InstallPanel(automatic: true);
         }
     }
