@@ -7,16 +7,16 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 out="$PWD/stubs/out"
 # Release, as a debug build never offers to replace itself (UpdateService.CanUpdate).
-app="$PWD/001_ObraRaApp/bin/Release/net10.0"
+app="$PWD/ObraRa.App/bin/Release/net10.0"
 ae="$PWD/stubs/AfterEffects/bin/Debug/net10.0/After Effects"
 mkdir -p "$out"
 
-dotnet build -c Release 001_ObraRaApp
+dotnet build -c Release ObraRa.App
 dotnet build stubs/AfterEffects
 stubs/make-bundle.sh "$app/Bundled"
 
 # The feed offers one release above the app's own version, so the update path has something to fetch.
-current=$(grep -o '<Version>[^<]*' 001_ObraRaApp/ObraRa.App.csproj | cut -d'>' -f2)
+current=$(grep -o '<Version>[^<]*' ObraRa.App/ObraRa.App.csproj | cut -d'>' -f2)
 newer=$(echo "$current" | awk -F. '{ print $1 "." $2 + 1 ".0" }')
 rm -rf "$out/releases" && mkdir -p "$out/releases"
 # Off Windows the app runs the downloaded installer with /bin/sh.
