@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        // The templates are built in code (MainWindow.2), which XAML cannot call.
+        // The templates are built in code (MainWindow.Templates), which XAML cannot call.
         TileRail.ItemsPanel = CreateTilePanelTemplate();
         TileRail.ItemTemplate = CreateTileTemplate();
         LinkedFileList.ItemTemplate = CreateOkLineTemplate();
