@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
-using System.Text.Json.Nodes;
 using ObraRa.Core;
 using ObraRa.Core.AfterEffects;
 using ObraRa.Core.AI;

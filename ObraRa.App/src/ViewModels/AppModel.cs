@@ -8,6 +8,7 @@ using ObraRa.Core.AI;
 using ObraRa.Core.Bridge;
 using ObraRa.Core.Imports;
 using ObraRa.Core.Licensing;
+using ObraRa.Core.Premiere;
 using ObraRa.App.Platform;
 
 namespace ObraRa.App.ViewModels;
@@ -61,7 +62,7 @@ public sealed partial class AppModel : Observable, IDisposable
     /// </summary>
     private bool sessionActive = true;
 
-    private ObraRa.Core.Premiere.PremiereStatus premiere = new();
+    private PremiereStatus premiere = new();
     private string premiereKeyField = "";
     private Notice? premiereNotice;
     private Notice? premiereKeyNotice;
@@ -926,7 +927,7 @@ public sealed partial class AppModel : Observable, IDisposable
             // through EnsureHub once sessionActive is true.
             bridge.Pause();
             // Figma and Premiere both stop while the session is not the active one.
-            ObraRa.Core.Premiere.PremiereService.StopHub();
+            PremiereService.StopHub();
         }
     }
 
@@ -1246,8 +1247,8 @@ public sealed partial class AppModel : Observable, IDisposable
     }
     // ---- Premiere ------------------------------------------------------------------------------
     // A preview always shows Premiere; otherwise it depends on whether Premiere support ships.
-    public bool PremiereShipped => IsPreview || ObraRa.Core.Premiere.PremiereService.Shipped;
-    public ObraRa.Core.Premiere.PremiereStatus Premiere
+    public bool PremiereShipped => IsPreview || PremiereService.Shipped;
+    public PremiereStatus Premiere
     {
         get => premiere;
         private set
@@ -1346,19 +1347,19 @@ public sealed partial class AppModel : Observable, IDisposable
     /// </summary>
     private void RefreshPremiere(bool force = false)
     {
-        if (IsPreview || !ObraRa.Core.Premiere.PremiereService.Shipped)
+        if (IsPreview || !PremiereService.Shipped)
         {
             return;
         }
         var bundle = BundleInfo.Current;
         Premiere = Premiere with
         {
-            AppInstalled = ObraRa.Core.Premiere.PremiereService.AppInstalled(),
-            AppRunning = ObraRa.Core.Premiere.PremiereService.AppRunning(),
+            AppInstalled = PremiereService.AppInstalled(),
+            AppRunning = PremiereService.AppRunning(),
             BundledVersion = bundle?.PremiereVersion,
             QeBundled = bundle?.PremiereQeVersion,
-            QeVersion = ObraRa.Core.Premiere.PremiereService.QeVersion(),
-            KeySaved = ObraRa.Core.Premiere.PremiereService.KeySaved()
+            QeVersion = PremiereService.QeVersion(),
+            KeySaved = PremiereService.KeySaved()
         };
         // The app, QE and key facts above are cheap and refresh every call. Everything below runs
         // at most every 20 seconds, or when forced, and only one check runs at a time.
@@ -1389,12 +1390,12 @@ public sealed partial class AppModel : Observable, IDisposable
             // session ends.
             if (Premiere.AppInstalled && sessionActive)
             {
-                await ObraRa.Core.Premiere.PremiereService.EnsureHub().ConfigureAwait(false);
+                await PremiereService.EnsureHub().ConfigureAwait(false);
             }
             // ConfigureAwait(false) keeps these awaits on the thread pool. Only the posted block
             // touches view state.
-            var (version, needsRepair) = await ObraRa.Core.Premiere.PremiereService.PluginState().ConfigureAwait(false);
-            var seen = await ObraRa.Core.Premiere.PremiereService.PanelSeen().ConfigureAwait(false);
+            var (version, needsRepair) = await PremiereService.PluginState().ConfigureAwait(false);
+            var seen = await PremiereService.PanelSeen().ConfigureAwait(false);
             Dispatcher.UIThread.Post(() =>
             {
                 premiereCheckRunning = false;
@@ -1429,7 +1430,7 @@ public sealed partial class AppModel : Observable, IDisposable
         // notice repeats on each check and the install still happens after Premiere is closed.
         if (KeepPremiereUpdated && Premiere.UpdateAvailable && !premiereUpdateTried)
         {
-            if (ObraRa.Core.Premiere.PremiereService.AppRunning())
+            if (PremiereService.AppRunning())
             {
                 notice = new(NoticeKind.Info, "Plugin " + Premiere.BundledVersion + " is waiting. It installs as soon as Premiere Pro is closed.");
             }
@@ -1469,14 +1470,14 @@ public sealed partial class AppModel : Observable, IDisposable
             try
             {
                 // The hub is stopped before the files are replaced and started again afterwards.
-                ObraRa.Core.Premiere.PremiereService.StopHub();
+                PremiereService.StopHub();
                 // Node is installed only if AISetup finds none.
                 if (AISetup.Node() is null)
                 {
                     await NodeRuntime.Install().ConfigureAwait(false);
                 }
-                await ObraRa.Core.Premiere.PremiereService.Install().ConfigureAwait(false);
-                await ObraRa.Core.Premiere.PremiereService.EnsureHub().ConfigureAwait(false);
+                await PremiereService.Install().ConfigureAwait(false);
+                await PremiereService.EnsureHub().ConfigureAwait(false);
                 // An empty version string gives messages with the number left out.
                 var version = BundleInfo.Current?.PremiereVersion ?? "";
                 var text = reason switch
@@ -1496,7 +1497,7 @@ public sealed partial class AppModel : Observable, IDisposable
                     ["licensed"] = IsLicensed
                 });
             }
-            catch (Exception problem) when (problem is ObraRa.Core.Premiere.PremiereException or AfterEffectsException or
+            catch (Exception problem) when (problem is PremiereException or AfterEffectsException or
                 HttpRequestException or IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 notice = new Notice(NoticeKind.Error, problem.Message);
@@ -1526,7 +1527,7 @@ public sealed partial class AppModel : Observable, IDisposable
         _ = Task.Run(async () =>
         {
             // Comparing with true also maps a null result to not saved.
-            var saved = await ObraRa.Core.Premiere.PremiereService.SaveKey(key, AppPaths.PublicKey).ConfigureAwait(false) == true;
+            var saved = await PremiereService.SaveKey(key, AppPaths.PublicKey).ConfigureAwait(false) == true;
             Dispatcher.UIThread.Post(() =>
             {
                 busyAction = null;
@@ -1536,7 +1537,7 @@ public sealed partial class AppModel : Observable, IDisposable
                 }
                 PremiereKeyNotice = saved
                     ? new(NoticeKind.Success, "The plugin's local key is saved. Restart Premiere Pro if it was already open.")
-                    : new(NoticeKind.Error, ObraRa.Core.Premiere.PremiereService.LastNotice ?? "The key could not be saved.");
+                    : new(NoticeKind.Error, PremiereService.LastNotice ?? "The key could not be saved.");
                 RaisePremiereBusy();
                 RefreshPremiere(force: true);
             });
@@ -1545,7 +1546,7 @@ public sealed partial class AppModel : Observable, IDisposable
 
     public void RemovePremiereKey()
     {
-        ObraRa.Core.Premiere.PremiereService.RemoveKey();
+        PremiereService.RemoveKey();
         PremiereKeyNotice = new(NoticeKind.Info, "Key removed from this computer.");
         RefreshPremiere();
     }

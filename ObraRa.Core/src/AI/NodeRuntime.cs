@@ -1,11 +1,7 @@
-using System.Net.Http;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-
-using System.Text.Json.Nodes;
-
 using ObraRa.Core.AfterEffects;
 
 namespace ObraRa.Core.AI;
@@ -21,7 +17,7 @@ public static class NodeRuntime
     /// The trailing slash matters: without it, new Uri(Base, "SHASUMS256.txt") would replace the
     /// last path segment instead of resolving inside this folder.
     /// </summary>
-    private static readonly Uri Base = new("https://nodejs.org/dist/latest-v24.x/");
+    private static readonly Uri Base = new($"https://nodejs.org/dist/{Line}/");
 
     /// <summary>The directory holding <c>node/bin/node</c> (macOS, Linux) or <c>node/node.exe</c>
     /// (Windows). Overridable through the OBRARA_RUNTIME_DIR environment variable.</summary>
@@ -42,8 +38,7 @@ public static class NodeRuntime
     /// <summary>The build that will run on this machine — Node ships separate trees per CPU architecture.</summary>
     public static string Platform =>
         (OperatingSystem.IsWindows(),
-            System.Runtime.InteropServices.RuntimeInformation.OSArchitecture ==
-            System.Runtime.InteropServices.Architecture.Arm64) switch
+            RuntimeInformation.OSArchitecture == Architecture.Arm64) switch
         {
             (true, false) => "win-x64",
             (true, true) => "win-arm64",

@@ -1,10 +1,6 @@
+using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Net.Http.Json;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace ObraRa.Core.AfterEffects;
 
@@ -61,7 +57,7 @@ public sealed class AfterEffectsLink : IAfterEffectsLink
         using var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/call")
         {
             Content = new StringContent(new JsonObject { ["tool"] = tool, ["args"] = args.DeepClone() }.ToJsonString(Json.Compact),
-                Encoding.UTF8, new System.Net.Http.Headers.MediaTypeHeaderValue("application/json")),
+                Encoding.UTF8, new MediaTypeHeaderValue("application/json")),
         };
         request.Headers.Add("X-ObraRa-Token", token);
         using var cts = new CancellationTokenSource(timeout ?? TimeSpan.FromMinutes(10));

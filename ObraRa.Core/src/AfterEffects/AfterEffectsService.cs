@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace ObraRa.Core.AfterEffects;
@@ -81,7 +83,7 @@ public static class AfterEffectsService
     /// <summary>Whether After Effects is running.</summary>
     public static bool IsRunning() =>
         (OperatingSystem.IsWindows() ? new[] { "AfterFX" } : ["After Effects"])
-        .Any(name => System.Diagnostics.Process.GetProcessesByName(name).Length > 0);
+        .Any(name => Process.GetProcessesByName(name).Length > 0);
 
     /// <summary>Installations left behind under earlier folder names.</summary>
     public static IEnumerable<string> LegacyFolders() => LegacyFolders([AppPaths.UserExtensions, AppPaths.SystemExtensions]);
@@ -213,8 +215,8 @@ public static class RecycleBin
     private const ushort FOF_NOERRORUI = 0x0400;
     private const ushort FOF_SILENT = 0x0004;
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential,
-        CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential,
+        CharSet = CharSet.Unicode)]
     private struct SHFILEOPSTRUCT
     {
         public nint hwnd;
@@ -222,13 +224,13 @@ public static class RecycleBin
         public string pFrom;
         public string pTo;
         public ushort fFlags;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
+        [MarshalAs(UnmanagedType.Bool)]
         public bool fAnyOperationsAborted;
         public nint hNameMappings;
         public string lpszProgressTitle;
     }
 
-    [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHFileOperation(ref SHFILEOPSTRUCT operation);
 
     private static bool MoveToRecycleBin(string path)
@@ -237,7 +239,7 @@ public static class RecycleBin
         {
             wFunc = FO_DELETE,
             pFrom = Path.GetFullPath(path) + "\0\0", // double-null terminated
-            fFlags = (ushort)(FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT),
+            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT,
         };
         // A zero return alone is not trusted; the folder must also be gone before the move counts
         // as done.

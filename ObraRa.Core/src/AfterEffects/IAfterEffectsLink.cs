@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using ObraRa.Core.Http;
 
 namespace ObraRa.Core.AfterEffects;
 
