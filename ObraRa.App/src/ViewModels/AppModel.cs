@@ -1289,8 +1289,8 @@ public sealed partial class AppModel : Observable, IDisposable
     public string PremiereQeLabel => Premiere.QeVersion ?? "Not installed";
     public CheckState PremiereQeDot => Premiere.QeVersion is null ? CheckState.Attention : CheckState.Ok;
     /// <summary>
-    /// A panel counts as linked if it was seen less than 60 units ago. 60 exactly already counts as
-    /// not linked.
+    /// A panel counts as linked if it was seen less than 60 seconds ago. 60 exactly already counts
+    /// as not linked.
     /// </summary>
     private bool PanelLinked => Premiere.PanelSeen is { } seen && seen < 60;
     /// <summary>What to do when the panel is not talking. Premiere's button lives under its own name.</summary>
@@ -1659,7 +1659,7 @@ public sealed partial class AppModel : Observable, IDisposable
     private void LoadSetupProgress()
     {
         // Missing keys count as never linked.
-        JsonObject saved = Json.ReadObject(SetupFile);
+        var saved = Json.ReadObject(SetupFile);
         aeLinkedOnce = Json.Bool(saved, "afterEffectsLinked") ?? false;
         figmaLinkedOnce = Json.Bool(saved, "figmaLinked") ?? false;
     }
@@ -1759,11 +1759,10 @@ public sealed partial class AppModel : Observable, IDisposable
             // The installed folder being one of the legacy copies means the step is not done, and
             // the action becomes a replacement.
             bool legacy = status.InstalledFolder is { } installed && status.LegacyCopies.Contains(installed);
-            // Despite its name, broken is the done flag for the step: some version is installed
-            // and it is not a legacy copy.
-            bool broken = status.InstalledVersion is not null && !legacy;
-            var files = new SetupStep("ae.install", legacy ? "Replace the old panel" : "Install the panel", broken);
-            if (!broken)
+            // The step is done when some version is installed and it is not a legacy copy.
+            bool done = status.InstalledVersion is not null && !legacy;
+            var files = new SetupStep("ae.install", legacy ? "Replace the old panel" : "Install the panel", done);
+            if (!done)
             {
                 // A developer copy has no bundled panel on purpose, so it does not get the
                 // incomplete-download message.

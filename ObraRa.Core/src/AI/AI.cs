@@ -29,18 +29,18 @@ public enum AILink
     /// <summary>No such app found on the computer.</summary>
     NotInstalled,
 
-    /// <summary>The link reports this tool is unavailable.</summary>
+    /// <summary>The Claude app is installed, but its Code tab was never opened, so Claude Code is not there yet.</summary>
     AppNotOpened,
 
-    /// <summary>The application is open but no ObraRa panel has checked in.</summary>
+    /// <summary>The assistant is there, but the After Effects panel that carries the tools is not installed.</summary>
     PanelMissing,
 
-    /// <summary>Nothing is connected.</summary>
+    /// <summary>The assistant has no ObraRa entry in its configuration.</summary>
     Disconnected,
 
-    /// <summary>The connector is known but not loaded.</summary>
+    /// <summary>An ObraRa entry is there, but it no longer points at the current tools and node.</summary>
     Outdated,
 
-    /// <summary>The connector is loaded and answering.</summary>
+    /// <summary>The entry points at the current tools and a node that exists.</summary>
     Connected,
 }

@@ -208,7 +208,7 @@ public sealed class FigmaBridge : IDisposable
         }
         Publish();
 
-        _ = candidate.Loop.ContinueWith(_ =>
+        _ = candidate.Loop.ContinueWith(loop =>
         {
             lock (gate)
             {
@@ -223,13 +223,13 @@ public sealed class FigmaBridge : IDisposable
             // A clean stop means ObraRa closed: timers do not keep the process alive,
             // so no one may still own this port. Rebinding after ordinary I/O disposal
             // would recreate the listener with still-open responses as well.
-            if (_.Exception?.InnerException is null or ObjectDisposedException) return;
+            if (loop.Exception?.InnerException is null or ObjectDisposedException) return;
 
             // A break the app did not ask for: start over, the old listener may
             // still be tied up by the request that caused it.
             lock (gate)
             {
-                lastError = $"The Figma bridge is restarting ({_.Exception?.InnerException?.Message ?? _.Exception?.Message}).";
+                lastError = $"The Figma bridge is restarting ({loop.Exception?.InnerException?.Message ?? loop.Exception?.Message}).";
             }
             Publish();
             // Keeps the same generation, so a Pause during the 2 s delay still stops the restart.

@@ -5,15 +5,15 @@ namespace ObraRa.Core.Bridge;
 /// </summary>
 public enum SessionState
 {
-    /// <summary>Answering this session.</summary>
+    /// <summary>Polling now, or heard from within the last 40 seconds.</summary>
     Live,
 
-    /// <summary>Sleeping.</summary>
+    /// <summary>Silent for less than 15 minutes; it still takes commands.</summary>
     Stale,
 
     /// <summary>Closed on purpose.</summary>
     Closed,
 
-    /// <summary>No answer.</summary>
+    /// <summary>Silent for 15 minutes or more.</summary>
     Gone,
 }
