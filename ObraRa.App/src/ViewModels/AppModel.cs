@@ -1965,7 +1965,7 @@ public sealed partial class AppModel : Observable, IDisposable
 
             var lines = new List<string>
             {
-                "I'm setting up ObraRa, which connects After Effects, Figma and AI assistants. Read the setup guide at https://plugin-suite.example/help/setup and walk me through it one step at a time. Wait for me after each step.",
+                $"I'm setting up ObraRa, which connects After Effects, Figma and AI assistants. Read the setup guide at {SetupGuideUrl} and walk me through it one step at a time. Wait for me after each step.",
                 "",
                 "My setup:",
                 $"Computer: Windows {Environment.OSVersion.Version}, {RuntimeInformation.OSArchitecture}",

@@ -167,16 +167,16 @@ public static class NodeRuntime
             var dir = Path.GetDirectoryName(archive)!;
             // tar unpacks into the work folder as "{top}/…". Passing -J requires the system tar to
             // handle xz.
-            using var start = Process.Start(new ProcessStartInfo("/usr/bin/tar")
+            using var tar = Process.Start(new ProcessStartInfo("/usr/bin/tar")
             {
                 ArgumentList = { "-xJf", archive, "-C", dir, $"{top}/bin/node", $"{top}/LICENSE" },
                 RedirectStandardError = true, UseShellExecute = false,
             }) ?? throw new AfterEffectsException("Node.js could not be unpacked (tar did not start).");
             // stderr is drained before waiting, so a full pipe cannot stall tar and block
             // WaitForExit forever.
-            var error = start.StandardError.ReadToEnd();
-            start.WaitForExit();
-            if (start.ExitCode != 0)
+            var error = tar.StandardError.ReadToEnd();
+            tar.WaitForExit();
+            if (tar.ExitCode != 0)
                 throw new AfterEffectsException($"Node.js could not be unpacked ({error.Trim()}).");
             // The release folder becomes work/node, the staged path Install moves into place.
             Directory.Move(Path.Combine(dir, top), staged);

@@ -473,7 +473,7 @@ public sealed class FigmaBridge : IDisposable
     {
         var request = exchange.Request;
         // DNS rebinding sends the attacker's own hostname, which never matches.
-        if ((request.Header("host") ?? "") is var host && !allowedHosts.Contains(host))
+        if (!allowedHosts.Contains(request.Header("host") ?? ""))
         {
             exchange.Respond(403, Failure("forbidden host"));
             return;
@@ -1004,7 +1004,6 @@ public sealed class FigmaBridge : IDisposable
         // between two trees.
         if (inputs["mode"] is { } mode) options["mode"] = mode.DeepClone();
         var job = new Job("", null, session.Id, target) { Kind = "pull", Options = options };
-        var imports = Imports;
         var focus = FocusFactory?.Invoke();
         // No exchange is kept: the client was answered at once, so the completion and the timer
         // report only to the import.
@@ -1013,8 +1012,8 @@ public sealed class FigmaBridge : IDisposable
             // Focus goes back on both success and failure, and again in the timeout below, so
             // Figma does not stay in front.
             focus?.Restore();
-            if (ok && value is JsonObject done) imports.Attach(importId, done);
-            else imports.Fail(importId, error ?? "Figma did not send the selection.");
+            if (ok && value is JsonObject done) Imports.Attach(importId, done);
+            else Imports.Fail(importId, error ?? "Figma did not send the selection.");
         })
         {
             Timer = Schedule(TimeSpan.FromSeconds(300), () =>
@@ -1022,7 +1021,7 @@ public sealed class FigmaBridge : IDisposable
                 if (!pending.Remove(job.Id)) return;
                 jobs.Remove(job);
                 focus?.Restore();
-                imports.Fail(importId, "Figma did not answer. Bring Figma to the front and try again.");
+                Imports.Fail(importId, "Figma did not answer. Bring Figma to the front and try again.");
             }),
         };
         pending[job.Id] = waiting;

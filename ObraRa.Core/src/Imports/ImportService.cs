@@ -202,7 +202,7 @@ public sealed class ImportService
             var state = await WaitForAfterEffects(record).ConfigureAwait(false);
             // A missing "obrara" field becomes an empty string and is compared as a version, so
             // a panel that reports no version is treated like an old panel and fails here.
-            if ((Json.Str(state, "obrara") ?? "") is var version && Versions.Compare(version, "1.4.0") < 0)
+            if (Versions.Compare(Json.Str(state, "obrara") ?? "", "1.4.0") < 0)
                 throw new ImportException("Pushing from Figma needs ObraRa panel 1.4 or newer. Update the panel in the ObraRa app.");
 
             var openComp = Json.Obj(state, "active_comp");
@@ -351,9 +351,9 @@ public sealed class ImportService
 
     public static string WriteScene(JsonObject entry, string folderBase, ISet<string>? taken = null)
     {
-        var scene = (entry["scene"] as JsonObject) ?? throw new ImportException("A frame arrived without scene data.");
+        var scene = entry["scene"] as JsonObject ?? throw new ImportException("A frame arrived without scene data.");
         scene = (JsonObject)scene.DeepClone();
-        var files = (Json.Arr(entry, "files")?.OfType<JsonObject>().ToList()) ?? [];
+        var files = Json.Arr(entry, "files")?.OfType<JsonObject>().ToList() ?? [];
         var frame = Safe(Json.Str(scene, "name") ?? "Frame");
         // A name already taken by this push gets a number: "Frame 1", then "Frame 1 2".
         var unique = frame;
