@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -79,7 +80,7 @@ public sealed class App : Application
             double dx = i % size - 15.5, dy = i / size - 15.5;
             pixels[i] = dx * dx + dy * dy <= 14 * 14 ? unchecked((int)0xFF3B82F6) : 0;
         }
-        System.Runtime.InteropServices.Marshal.Copy(pixels, 0, buffer.Address, pixels.Length);
+        Marshal.Copy(pixels, 0, buffer.Address, pixels.Length);
         return bitmap;
     }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace ObraRa.App.Platform;
@@ -31,6 +32,6 @@ public static class Shell
     private static void Start(ProcessStartInfo info)
     {
         try { Process.Start(info)?.Dispose(); }
-        catch (System.ComponentModel.Win32Exception) { }
+        catch (Win32Exception) { }
     }
 }
