@@ -215,8 +215,7 @@ public static class RecycleBin
     private const ushort FOF_NOERRORUI = 0x0400;
     private const ushort FOF_SILENT = 0x0004;
 
-    [StructLayout(LayoutKind.Sequential,
-        CharSet = CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct SHFILEOPSTRUCT
     {
         public nint hwnd;
